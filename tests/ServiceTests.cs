@@ -85,9 +85,9 @@ namespace DraleNix.Tests
             return s.Append("]}").ToString();
         }
 
-        static List<object> Papers(Dictionary<string, object> printers)
+        static string TempPs()
         {
-            return (List<object>)printers["papers"];
+            return Path.Combine(Path.GetTempPath(), "dralenix-" + Guid.NewGuid().ToString("N") + ".ps");
         }
 
         [Fact]
@@ -141,7 +141,7 @@ namespace DraleNix.Tests
             Dictionary<string, object> j = svc.Json("GET", "/printers", null);
             Assert.Equal(2, ((List<object>)j["printers"]).Count);
             List<string> sizes = new List<string>();
-            foreach (object o in Papers(j))
+            foreach (object o in (List<object>)j["papers"])
             {
                 Dictionary<string, object> p = (Dictionary<string, object>)o;
                 sizes.Add(Math.Round((double)p["w"]) + "x" + Math.Round((double)p["h"]));
@@ -152,8 +152,8 @@ namespace DraleNix.Tests
         [Fact]
         public void PrintTwoLabelsToFile()
         {
-            string file = Path.Combine(Path.GetTempPath(), "dralenix-" + Guid.NewGuid().ToString("N") + ".ps");
-            Dictionary<string, object> j = svc.Json("POST", "/print", Job("\"w\":50,\"h\":20,\"file\":" + "\"" + file + "\",", 2));
+            string file = TempPs();
+            Dictionary<string, object> j = svc.Json("POST", "/print", Job("\"w\":50,\"h\":20,\"file\":\"" + file + "\",", 2));
             Assert.Equal(true, j["ok"]);
             Assert.Equal(2.0, j["pages"]);
             Assert.Equal("Label_Printer", j["printer"]);
@@ -167,8 +167,8 @@ namespace DraleNix.Tests
         [Fact]
         public void PrintSizeTheDriverLacksWarns()
         {
-            string file = Path.Combine(Path.GetTempPath(), "dralenix-" + Guid.NewGuid().ToString("N") + ".ps");
-            Dictionary<string, object> j = svc.Json("POST", "/print", Job("\"w\":60,\"h\":40,\"file\":" + "\"" + file + "\",", 1));
+            string file = TempPs();
+            Dictionary<string, object> j = svc.Json("POST", "/print", Job("\"w\":60,\"h\":40,\"file\":\"" + file + "\",", 1));
             Assert.Equal(true, j["ok"]);
             Assert.Contains("60×40", (string)j["warn"]);
         }
@@ -176,8 +176,8 @@ namespace DraleNix.Tests
         [Fact]
         public void PrintPicksPrinterByPartOfName()
         {
-            string file = Path.Combine(Path.GetTempPath(), "dralenix-" + Guid.NewGuid().ToString("N") + ".ps");
-            Dictionary<string, object> j = svc.Json("POST", "/print", Job("\"printer\":\"offi\",\"file\":" + "\"" + file + "\",", 1));
+            string file = TempPs();
+            Dictionary<string, object> j = svc.Json("POST", "/print", Job("\"printer\":\"offi\",\"file\":\"" + file + "\",", 1));
             Assert.Equal(true, j["ok"]);
             Assert.Equal("Office", j["printer"]);
         }
