@@ -16,11 +16,11 @@ namespace DraleNix
             int i = 0;
             object v = Value(text, ref i);
             SkipWs(text, ref i);
-            if (i < text.Length) throw Bad(text, i, "后面还有多余的内容");
+            if (i < text.Length) throw Bad(i, "后面还有多余的内容");
             return v;
         }
 
-        static Exception Bad(string t, int i, string why)
+        static Exception Bad(int i, string why)
         {
             return new FormatException("JSON 看不懂（第 " + (i + 1) + " 个字符）：" + why);
         }
@@ -33,7 +33,7 @@ namespace DraleNix
         static object Value(string t, ref int i)
         {
             SkipWs(t, ref i);
-            if (i >= t.Length) throw Bad(t, i, "内容不完整");
+            if (i >= t.Length) throw Bad(i, "内容不完整");
             char c = t[i];
             if (c == '{') return Obj(t, ref i);
             if (c == '[') return Arr(t, ref i);
@@ -42,7 +42,7 @@ namespace DraleNix
             if (Word(t, ref i, "true")) return true;
             if (Word(t, ref i, "false")) return false;
             if (Word(t, ref i, "null")) return null;
-            throw Bad(t, i, "不认识的字符 '" + c + "'");
+            throw Bad(i, "不认识的字符 '" + c + "'");
         }
 
         static bool Word(string t, ref int i, string w)
@@ -61,16 +61,16 @@ namespace DraleNix
             while (true)
             {
                 SkipWs(t, ref i);
-                if (i >= t.Length || t[i] != '"') throw Bad(t, i, "这里应当是带引号的键名");
+                if (i >= t.Length || t[i] != '"') throw Bad(i, "这里应当是带引号的键名");
                 string key = Str(t, ref i);
                 SkipWs(t, ref i);
-                if (i >= t.Length || t[i] != ':') throw Bad(t, i, "键名后面少了冒号");
+                if (i >= t.Length || t[i] != ':') throw Bad(i, "键名后面少了冒号");
                 i++;
                 d[key] = Value(t, ref i);
                 SkipWs(t, ref i);
                 if (i < t.Length && t[i] == ',') { i++; continue; }
                 if (i < t.Length && t[i] == '}') { i++; return d; }
-                throw Bad(t, i, "对象里少了逗号或 }");
+                throw Bad(i, "对象里少了逗号或 }");
             }
         }
 
@@ -86,7 +86,7 @@ namespace DraleNix
                 SkipWs(t, ref i);
                 if (i < t.Length && t[i] == ',') { i++; continue; }
                 if (i < t.Length && t[i] == ']') { i++; return a; }
-                throw Bad(t, i, "数组里少了逗号或 ]");
+                throw Bad(i, "数组里少了逗号或 ]");
             }
         }
 
@@ -114,14 +114,14 @@ namespace DraleNix
                     case 'u':
                         int code;
                         if (i + 4 > t.Length || !int.TryParse(t.Substring(i, 4), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out code))
-                            throw Bad(t, i, "\\u 后面要跟 4 位十六进制");
+                            throw Bad(i, "\\u 后面要跟 4 位十六进制");
                         b.Append((char)code);
                         i += 4;
                         break;
-                    default: throw Bad(t, i - 1, "不认识的转义 \\" + e);
+                    default: throw Bad(i - 1, "不认识的转义 \\" + e);
                 }
             }
-            throw Bad(t, i, "字符串没有结束的引号");
+            throw Bad(i, "字符串没有结束的引号");
         }
 
         static double Num(string t, ref int i)
@@ -130,7 +130,7 @@ namespace DraleNix
             while (i < t.Length && ("+-.eE".IndexOf(t[i]) >= 0 || (t[i] >= '0' && t[i] <= '9'))) i++;
             double d;
             if (!double.TryParse(t.Substring(start, i - start), NumberStyles.Float, CultureInfo.InvariantCulture, out d))
-                throw Bad(t, start, "数字写得不对");
+                throw Bad(start, "数字写得不对");
             return d;
         }
     }
