@@ -452,6 +452,8 @@ namespace DraleNix
             double wmm = JsonAccessor.GetFloat(job, "w", 50);
             double hmm = JsonAccessor.GetFloat(job, "h", 20);
             string file = JsonAccessor.GetString(job, "file");
+            // 网页给的文件只取文件名，放进临时目录，不让网页写到本机别的路径
+            if (file != null && file.Length > 0) file = Path.Combine(Path.GetTempPath(), Path.GetFileName(file));
             if (file == null || file.Length == 0) file = Environment.GetEnvironmentVariable("LBL_TEST_FILE");
 
             List<object> labels = JsonAccessor.GetList(job, "labels");

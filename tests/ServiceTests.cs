@@ -152,8 +152,10 @@ namespace DraleNix.Tests
         [Fact]
         public void PrintTwoLabelsToFile()
         {
+            // 网页给的路径只取文件名，文件落在临时目录，给的目录里什么也不写
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dralenix-" + Guid.NewGuid().ToString("N"))).FullName;
             string file = TempPs();
-            Dictionary<string, object> j = svc.Json("POST", "/print", Job("\"w\":50,\"h\":20,\"file\":\"" + file + "\",", 2));
+            Dictionary<string, object> j = svc.Json("POST", "/print", Job("\"w\":50,\"h\":20,\"file\":\"" + Path.Combine(dir, Path.GetFileName(file)) + "\",", 2));
             Assert.Equal(true, j["ok"]);
             Assert.Equal(2.0, j["pages"]);
             Assert.Equal("Label_Printer", j["printer"]);
@@ -162,6 +164,7 @@ namespace DraleNix.Tests
             Assert.Contains("%%Pages: 2", ps);
             Assert.Equal(2, Regex.Matches(ps, "^%%Page: ", RegexOptions.Multiline).Count);
             Assert.Matches("%%DocumentMedia: \\S+ 141 56 ", ps);
+            Assert.Empty(Directory.GetFiles(dir));
         }
 
         [Fact]
