@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
 using System.Drawing.Text;
 using System.Globalization;
@@ -9,7 +10,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using Drawing = System.Drawing;
 
 namespace DraleNix
 {
@@ -503,8 +503,8 @@ namespace DraleNix
                 {
                     Graphics g = e.Graphics;
                     g.PageUnit = GraphicsUnit.Millimeter;
-                    g.TextRenderingHint = Drawing.Text.TextRenderingHint.SingleBitPerPixelGridFit;
-                    g.SmoothingMode = Drawing.Drawing2D.SmoothingMode.None;
+                    g.TextRenderingHint = TextRenderingHint.SingleBitPerPixelGridFit;
+                    g.SmoothingMode = SmoothingMode.None;
                     Dictionary<string, object> L = labels[idx] as Dictionary<string, object>;
                     DrawOne(g, L, (float)wmm, (float)hmm);
                     idx++;
@@ -673,20 +673,20 @@ namespace DraleNix
             return false;
         }
 
-        static System.Drawing.Font GetFont(string key, float mm, bool bold)
+        static Font GetFont(string key, float mm, bool bold)
         {
             string name = FontName(key);
             FontStyle st = bold ? FontStyle.Bold : FontStyle.Regular;
             if (HasFont(name))
             {
-                try { return new System.Drawing.Font(name, mm, st, GraphicsUnit.Millimeter); } catch { }
+                try { return new Font(name, mm, st, GraphicsUnit.Millimeter); } catch { }
             }
             // 备用：Bahnschrift 用不上时先顶一个窄家族
             if (key == "gong" && HasFont("Arial Narrow"))
             {
-                try { return new System.Drawing.Font("Arial Narrow", mm, st, GraphicsUnit.Millimeter); } catch { }
+                try { return new Font("Arial Narrow", mm, st, GraphicsUnit.Millimeter); } catch { }
             }
-            return new System.Drawing.Font("Microsoft YaHei", mm, st, GraphicsUnit.Millimeter);
+            return new Font("Microsoft YaHei", mm, st, GraphicsUnit.Millimeter);
         }
 
         // ============================================================
@@ -714,7 +714,7 @@ namespace DraleNix
                     {
                         g.Clear(Color.White);
                         g.PageUnit = GraphicsUnit.Millimeter;
-                        g.TextRenderingHint = Drawing.Text.TextRenderingHint.SingleBitPerPixelGridFit;
+                        g.TextRenderingHint = TextRenderingHint.SingleBitPerPixelGridFit;
                         DrawOne(g, L, (float)wmm, (float)hmm);
                     }
                     bmp.Save(png);
