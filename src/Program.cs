@@ -703,8 +703,8 @@ namespace DraleNix
                 Dictionary<string, object> job = Json.Parse(json) as Dictionary<string, object>;
                 double wmm = JsonAccessor.GetFloat(job, "w", 50), hmm = JsonAccessor.GetFloat(job, "h", 20);
                 int dpi = 300;
-                int pw = (int)Math.Round(wmm / 25.4 * dpi);
-                int ph = (int)Math.Round(hmm / 25.4 * dpi);
+                int pw = (int)Math.Round(wmm / MM_PER_INCH * dpi);
+                int ph = (int)Math.Round(hmm / MM_PER_INCH * dpi);
                 List<object> labels = JsonAccessor.GetList(job, "labels");
                 Dictionary<string, object> L = labels != null && labels.Count > 0 ? labels[0] as Dictionary<string, object> : null;
                 using (Bitmap bmp = new Bitmap(pw, ph))
