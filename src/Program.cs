@@ -505,8 +505,8 @@ namespace DraleNix
                     g.PageUnit = GraphicsUnit.Millimeter;
                     g.TextRenderingHint = TextRenderingHint.SingleBitPerPixelGridFit;
                     g.SmoothingMode = SmoothingMode.None;
-                    Dictionary<string, object> L = labels[idx] as Dictionary<string, object>;
-                    DrawOne(g, L, (float)wmm, (float)hmm);
+                    Dictionary<string, object> label = labels[idx] as Dictionary<string, object>;
+                    DrawOne(g, label, (float)wmm, (float)hmm);
                     idx++;
                     e.HasMorePages = idx < labels.Count;
                 };
@@ -571,17 +571,17 @@ namespace DraleNix
                         sf.Alignment = align == "center" ? StringAlignment.Center
                                      : align == "right"  ? StringAlignment.Far
                                      : StringAlignment.Near;
-                        float asc2, desc2;
-                        FontMetrics(f, out asc2, out desc2);
-                        float topd = py + boxH / 2f + (asc2 - desc2) / 2f;
-                        g.DrawString(txt, f, br, new RectangleF(px, topd - asc2, ew, asc2 + desc2 + 1), sf);
+                        float asc, desc;
+                        FontMetrics(f, out asc, out desc);
+                        float baseline = py + boxH / 2f + (asc - desc) / 2f;
+                        g.DrawString(txt, f, br, new RectangleF(px, baseline - asc, ew, asc + desc + 1), sf);
                     }
                     else
                     {
-                        float asc2, desc2;
-                        FontMetrics(f, out asc2, out desc2);
-                        float topd = py + boxH / 2f + (asc2 - desc2) / 2f;
-                        DrawSpaced(g, txt, f, br, px, topd - asc2, ew, asc2 + desc2 + 1, ls, align);
+                        float asc, desc;
+                        FontMetrics(f, out asc, out desc);
+                        float baseline = py + boxH / 2f + (asc - desc) / 2f;
+                        DrawSpaced(g, txt, f, br, px, baseline - asc, ew, asc + desc + 1, ls, align);
                     }
                 }
             }
@@ -706,7 +706,7 @@ namespace DraleNix
                 int pw = (int)Math.Round(wmm / MM_PER_INCH * dpi);
                 int ph = (int)Math.Round(hmm / MM_PER_INCH * dpi);
                 List<object> labels = JsonAccessor.GetList(job, "labels");
-                Dictionary<string, object> L = labels != null && labels.Count > 0 ? labels[0] as Dictionary<string, object> : null;
+                Dictionary<string, object> label = labels != null && labels.Count > 0 ? labels[0] as Dictionary<string, object> : null;
                 using (Bitmap bmp = new Bitmap(pw, ph))
                 {
                     bmp.SetResolution(dpi, dpi);
@@ -715,7 +715,7 @@ namespace DraleNix
                         g.Clear(Color.White);
                         g.PageUnit = GraphicsUnit.Millimeter;
                         g.TextRenderingHint = TextRenderingHint.SingleBitPerPixelGridFit;
-                        DrawOne(g, L, (float)wmm, (float)hmm);
+                        DrawOne(g, label, (float)wmm, (float)hmm);
                     }
                     bmp.Save(png);
                 }
