@@ -296,7 +296,7 @@ namespace DraleNix
                     {
                         PrinterSettings ps = new PrinterSettings();
                         ps.PrinterName = name;
-                        p.Driver = ps.PrinterName == name ? name : name;
+                        p.Driver = name;
                     }
                     catch { }
                     p.IsDefault = string.Equals(name, defName, StringComparison.OrdinalIgnoreCase);
@@ -434,11 +434,9 @@ namespace DraleNix
         {
             try
             {
-                object o = Json.Parse(body);
-                Dictionary<string, object> job = o as Dictionary<string, object>;
+                Dictionary<string, object> job = Json.Parse(body) as Dictionary<string, object>;
                 if (job == null) return "{\"ok\":false,\"error\":\"内容看不懂\"}";
-                string r = PrintJob(job);
-                return r;
+                return PrintJob(job);
             }
             catch (Exception e)
             {
@@ -606,7 +604,7 @@ namespace DraleNix
             else if (align == "right") sx = x + ew - boxW;
 
             // 诊断：LBL_DEBUG=1 时打出每行的落点/幅宽
-            if (("1" ).Equals(Environment.GetEnvironmentVariable("LBL_DEBUG")))
+            if ("1".Equals(Environment.GetEnvironmentVariable("LBL_DEBUG")))
                 Console.WriteLine("  [debug] \"" + txt + "\" total=" + total.ToString("0.00") + " boxW=" + boxW.ToString("0.00")
                     + " sx=" + sx.ToString("0.00") + " n=" + n + " size=" + f.Size.ToString("0.00")
                     + " adv0=" + MeasureAdv(g, "8", f, typo).ToString("0.00") + " advAll=" + MeasureAdv(g, txt, f, typo).ToString("0.00"));
